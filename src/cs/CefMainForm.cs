@@ -26,7 +26,8 @@ namespace LegendOnlineClient
         private string ServerListUrl => $"https://{GameHost}/serverlist";
         private readonly List<AccountTab> accountTabs = new List<AccountTab>();
         private AccountTab activeTab;
-        public string GameHost { get; set; } = "lobr.creaction-network.com";
+        internal const string DefaultGameHost = "lobr.creaction-network.com";
+        public string GameHost { get; set; } = DefaultGameHost;
         private const string LoginIframeHost = "login.creaction-network.com";
         private Panel tabStripPanel;
         private FlowLayoutPanel tabStripFlow;
@@ -106,7 +107,7 @@ namespace LegendOnlineClient
 })();
 ";
 
-        private const string ScrapeNicknameScript = @"
+        internal const string ScrapeNicknameScript = @"
 (function(){
     var el = document.querySelector('.oas-bar-user-text a');
     return el ? el.textContent.replace(/\s+/g, ' ').trim() : null;
@@ -595,6 +596,7 @@ namespace LegendOnlineClient
                 RefreshTabStrip();
             }
 
+            ManualResizeGrip.Attach(this);
             RefreshWindowTitle();
 
             ramUsageTimer = new Timer { Interval = 15000 };
@@ -1287,7 +1289,7 @@ namespace LegendOnlineClient
             activeTab = tab;
             tab.Browser.Visible = true;
             SetBrowserHidden(tab.Browser, false);
-            tab.Browser.BringToFront();
+            Controls.SetChildIndex(tab.Browser, 1); // under the resize grip
             RefreshTabStrip();
             RefreshWindowTitle();
             RedispatchResizeToAllFrames(tab);
