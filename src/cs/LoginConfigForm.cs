@@ -37,9 +37,7 @@ namespace LegendOnlineClient
             qualityBox = AddField(this, "Qualidade", 20, 128, Choices(settings.Quality, "low", "medium", "high", "best"));
             wmodeBox = AddField(this, "WMode", 20, 164, Choices(settings.WMode, "window", "direct", "gpu", "opaque", "transparent"));
 
-            Button enter = AddButton(this, "Entrar", Primary, 20, 210, 340);
-            enter.Click += (s, e) => EnterGame();
-            AcceptButton = enter;
+            AddButton(this, "Entrar", Primary, 20, 210, 340).Click += (s, e) => EnterGame();
             AddButton(this, "Contas salvas", Neutral, 20, 256, 340).Click += (s, e) => ShowAccounts();
             AddButton(this, "Entrar com Facebook", Neutral, 20, 302, 340).Click += (s, e) => StartSocialLogin("facebook");
             AddButton(this, "Entrar com Google", Neutral, 20, 348, 340).Click += (s, e) => StartSocialLogin("google");

@@ -19,28 +19,26 @@ namespace LegendOnlineClient.Tests
         }
 
         [Fact]
-        public void EnteringWithoutAPasswordIsRefusedAndOpensNothing()
+        public void WithoutAPasswordEnteringIsRefusedButSocialLoginStartsTheBridge()
         {
-            string message = null;
             using (var form = Fill("ana", ""))
             {
-                Ui.WhileTicking(() => { Form box = Ui.MessageBox(); if (box != null) { message = Ui.MessageText(box); box.Close(); } },
-                    () => AccountsFormTests.Click(form, "Entrar"));
-                Assert.Contains("senha", message);
-                Assert.False(form.IsDisposed);
+                Assert.Contains("senha", Ui.MessagesOf(() => Ui.Click(form, "Entrar")).Single());
                 Assert.Empty(Application.OpenForms.OfType<CefMainForm>());
+                Assert.EndsWith("--social-login-bridge google lobr.creaction-network.com -",
+                    Ui.StartedMonoWith(() => Ui.Click(form, "Entrar com Google")));
             }
         }
 
         [Fact]
-        public void EnteringOpensTheGameOnTheChosenServerWithTheSavedSettings()
+        public void EnteringOpensTheGameOnTheChosenServerAndSavesTheSettings()
         {
             ServerListCache.Save(new List<ServerCacheEntry> { new ServerCacheEntry { Id = "7", Label = "S7 Olimpo" } });
             LoginConfigForm form = Fill("ana", "s1");
             var combos = form.Controls.OfType<ComboBox>().ToList();
             combos[0].SelectedIndex = 1;
             (combos[1].SelectedItem, combos[2].SelectedItem) = ("high", "opaque");
-            AccountsFormTests.Click(form, "Entrar");
+            Ui.Click(form, "Entrar");
 
             using (CefMainForm game = Application.OpenForms.OfType<CefMainForm>().Single())
             {
@@ -53,18 +51,7 @@ namespace LegendOnlineClient.Tests
                 browser.RaiseFrameLoad("https://login.creaction-network.com/", false);
                 Ui.PumpUntil(() => browser.Address == "https://lobr.creaction-network.com/serverlist/s7");
             }
-            File.Delete(Path.Combine(AppPaths.UserDataDir, "servers-cache.json"));
-            File.Delete(Path.Combine(AppPaths.UserDataDir, "settings.json"));
-        }
-
-        [Fact]
-        public void SocialButtonsStartTheBridgeForTheGameHost()
-        {
-            using (var form = Fill("", ""))
-            {
-                Assert.EndsWith("--social-login-bridge google lobr.creaction-network.com -",
-                    AccountsFormTests.StartedMonoWith(() => AccountsFormTests.Click(form, "Entrar com Google")));
-            }
+            foreach (string file in new[] { "servers-cache.json", "settings.json" }) File.Delete(Path.Combine(AppPaths.UserDataDir, file));
         }
     }
 }

@@ -22,34 +22,20 @@ namespace LegendOnlineClient.Tests
         private static object Field(string name) =>
             typeof(Program).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
-        // Runs a start of Program that ends in Application.Run, and closes the game window it opens ("Fechar").
-        private static (CefMainForm Window, ChromiumWebBrowser Browser) RunUntilGameWindow(string method, params object[] args)
+        // Runs a start of Program that ends in Application.Run; the game window it opens is closed ("Fechar") once its page loads.
+        private static (string Title, ChromiumWebBrowser Browser) RunUntilGameWindow(string method, params object[] args)
         {
-            CefMainForm window = null;
-            ChromiumWebBrowser browser = null;
+            (string, ChromiumWebBrowser) seen = default;
             Ui.WhileTicking(() =>
             {
-                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "RelogOrCloseDialog");
-                if (dialog != null)
-                {
-                    dialog.Controls.OfType<Button>().Single(b => b.Text == "Fechar").PerformClick();
-                }
-                else if (window == null)
-                {
-                    window = Application.OpenForms.OfType<CefMainForm>().FirstOrDefault();
-                    browser = window == null ? null : Ui.Find<ChromiumWebBrowser>(window);
-                    if (browser?.GetBrowser()?.MainFrame.Url == null)
-                    {
-                        window = null;
-                    }
-                    else
-                    {
-                        window.BeginInvoke(new Action(window.Close)); // Mono doesn't tick inside a tick
-                    }
-                }
+                CefMainForm window = Application.OpenForms.OfType<CefMainForm>().FirstOrDefault();
+                ChromiumWebBrowser browser = window == null ? null : Ui.Find<ChromiumWebBrowser>(window);
+                if (Ui.AnswerCloseDialog("Fechar") || seen.Item2 != null || browser?.GetBrowser()?.MainFrame.Url == null) return;
+                seen = (window.Text, browser);
+                window.BeginInvoke(new Action(window.Close)); // Mono doesn't tick inside a tick
             }, () => Run(method, args));
-            Assert.NotNull(window);
-            return (window, browser);
+            Assert.NotNull(seen.Item2);
+            return seen;
         }
 
         [Fact]
@@ -75,17 +61,8 @@ namespace LegendOnlineClient.Tests
         [Fact]
         public void UnexpectedErrorIsShownInADialog()
         {
-            string error = null;
-            Ui.WhileTicking(() =>
-            {
-                Form box = Ui.MessageBox();
-                if (box != null)
-                {
-                    error = Ui.MessageText(box);
-                    box.Close();
-                }
-            }, () => Run("ShowUnhandledError", new InvalidOperationException("falha de teste")));
-            Assert.StartsWith("Ocorreu um erro inesperado:\n\nfalha de teste", error);
+            Assert.StartsWith("Ocorreu um erro inesperado:\n\nfalha de teste",
+                Ui.MessagesOf(() => Run("ShowUnhandledError", new InvalidOperationException("falha de teste"))).Single());
         }
 
         [Fact]
@@ -94,7 +71,7 @@ namespace LegendOnlineClient.Tests
             Ui.EnsureProxyCa();
             AccountStore.Save(new List<AccountProfile>
             {
-                new AccountProfile { Name = "Conta A", Username = "ana", ServerId = "12", Password = "x" },
+                new AccountProfile { Name = "Conta A", Username = "conta-a", ServerId = "12", Password = "x" },
                 new AccountProfile { Name = "Quebrada", Username = "bia", ProtectedPassword = "!!" }
             });
             try
@@ -102,17 +79,9 @@ namespace LegendOnlineClient.Tests
                 Run("RunSingleAccountProcess", "Ninguém");
                 Assert.Empty(Application.OpenForms);
 
-                string warning = null;
-                Ui.WhileTicking(() =>
-                {
-                    Form box = Ui.MessageBox();
-                    if (box == null) return;
-                    warning = Ui.MessageText(box);
-                    box.Close();
-                }, () => Run("RunSingleAccountProcess", "Quebrada"));
-                Assert.Contains("\"Quebrada\" está corrompido", warning);
+                Assert.Contains("\"Quebrada\" está corrompido", Ui.MessagesOf(() => Run("RunSingleAccountProcess", "Quebrada")).Single());
 
-                Assert.StartsWith("Conta A (", RunUntilGameWindow("RunSingleAccountProcess", "Conta A").Window.Text);
+                Assert.StartsWith("Conta A (", RunUntilGameWindow("RunSingleAccountProcess", "Conta A").Title);
                 Assert.Matches(@"[/\\]cef[/\\]account-cache-[0-9a-f]{16}$", (string)Field("cefCachePath"));
             }
             finally

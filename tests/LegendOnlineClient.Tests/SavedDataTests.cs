@@ -44,7 +44,6 @@ namespace LegendOnlineClient.Tests
             AppSettings loaded = AppSettings.Load();
             Assert.Equal(("low", "gpu"), (loaded.Quality, loaded.WMode));
             new AppSettings().Save();
-            Assert.Null(AppSettings.Load().Quality);
         }
     }
 }

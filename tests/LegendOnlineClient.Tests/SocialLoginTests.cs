@@ -22,6 +22,7 @@ namespace LegendOnlineClient.Tests
             await cookies.SetCookieAsync("https://www.oasgames.com/", new Cookie { Name = "ponte_oas", Value = "o2", Domain = "www.oasgames.com", Path = "/login", Secure = false, HttpOnly = false });
             await cookies.SetCookieAsync("https://facebook.com/", new Cookie { Name = "ponte_fb", Value = "f3", Domain = ".facebook.com", Path = "/" });
             string[] before = HandOffFiles();
+            string started;
 
             using (var form = new SocialLoginBridgeForm("facebook", host, "12"))
             {
@@ -38,11 +39,15 @@ namespace LegendOnlineClient.Tests
                 Assert.False(form.IsDisposed);
                 Assert.Equal(before, HandOffFiles());
 
-                browser.RaiseFrameLoad("https://" + host + "/serverlist", true, s => s == CefMainForm.ScrapeNicknameScript ? "Galnevel" : null);
-                Ui.PumpUntil(() => form.IsDisposed);
+                started = Ui.StartedMonoWith(() =>
+                {
+                    browser.RaiseFrameLoad("https://" + host + "/serverlist", true, s => s == CefMainForm.ScrapeNicknameScript ? "Galnevel" : null);
+                    Ui.PumpUntil(() => form.IsDisposed);
+                });
             }
 
             string file = HandOffFiles().Except(before).Single();
+            Assert.EndsWith("--open-social-session " + file, started);
             var handoff = JsonConvert.DeserializeObject<SocialSessionHandoff>(File.ReadAllText(file));
             File.Delete(file);
             Assert.Equal("Galnevel", handoff.AccountName);

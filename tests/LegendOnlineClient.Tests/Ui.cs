@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -15,18 +16,6 @@ namespace LegendOnlineClient.Tests
 {
     internal static class Ui
     {
-        // Runs the message loop until the condition holds, or fails after the time limit.
-        public static void PumpUntil(Func<bool> condition, int timeoutMs = 5000)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(clock.ElapsedMilliseconds < timeoutMs, "condition not met in time");
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
-        }
-
         public static readonly string RepoRoot = FindRepoRoot(AppDomain.CurrentDomain.BaseDirectory);
 
         private static string FindRepoRoot(string dir) =>
@@ -43,6 +32,18 @@ namespace LegendOnlineClient.Tests
             }
         }
 
+        // Runs the message loop until the condition holds, or fails after the time limit.
+        public static void PumpUntil(Func<bool> condition, int timeoutMs = 5000)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(clock.ElapsedMilliseconds < timeoutMs, "condition not met in time");
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
         // Runs action while a timer on this thread calls tick, e.g. to answer the dialogs it opens. Under Mono the
         // timer doesn't tick while tick runs: what opens a dialog is posted with BeginInvoke.
         public static void WhileTicking(Action tick, Action action)
@@ -56,15 +57,47 @@ namespace LegendOnlineClient.Tests
             }
         }
 
-        // The open message box (Mono's MessageBoxForm), or null.
-        public static Form MessageBox() =>
-            Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains("MessageBox"));
+        // Texts of the message boxes (Mono's MessageBoxForm) that action opens, each closed.
+        public static List<string> MessagesOf(Action action)
+        {
+            var texts = new List<string>();
+            WhileTicking(() =>
+            {
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+                if (box == null) return;
+                texts.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+                box.Close();
+            }, action);
+            return texts;
+        }
 
-        // What a message box says.
-        public static string MessageText(Form box) =>
-            (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+        // Runs action with a "mono" on PATH that only keeps its arguments: returns them, or null.
+        public static string StartedMonoWith(Action action)
+        {
+            string dir = Directory.CreateDirectory(Path.GetTempFileName() + ".d").FullName;
+            string mono = dir + "/mono", args = mono + ".args", path = Environment.GetEnvironmentVariable("PATH");
+            File.WriteAllText(mono, "#!/bin/sh\necho \"$@\" > $0.tmp && mv $0.tmp $0.args\n");
+            Process.Start("chmod", "+x " + mono).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            try { action(); } finally { Environment.SetEnvironmentVariable("PATH", path); }
+            for (int i = 0; i < 50 && !File.Exists(args); i++) Thread.Sleep(20);
+            return File.Exists(args) ? File.ReadAllText(args).Trim() : null;
+        }
 
-        public static T Find<T>(Control root) where T : Control =>
-            root.Controls.Cast<Control>().Select(c => c as T ?? Find<T>(c)).FirstOrDefault(c => c != null);
+        // Answers the game window's Relogar/Fechar/Cancelar question, if it is open.
+        public static bool AnswerCloseDialog(string choice)
+        {
+            Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "RelogOrCloseDialog");
+            dialog?.Controls.OfType<Button>().Single(b => b.Text == choice).PerformClick();
+            return dialog != null;
+        }
+
+        public static IEnumerable<Control> All(Control root) =>
+            root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        public static T Find<T>(Control root) where T : Control => All(root).OfType<T>().FirstOrDefault();
+
+        public static void Click(Control root, string text) =>
+            All(root).OfType<Button>().Single(b => b.Text == text).PerformClick();
     }
 }

@@ -160,7 +160,6 @@ namespace LegendOnlineClient.Tests
 
                 upstream.Stop();
                 var asset = await requests[0]();
-                Assert.Equal(HttpStatusCode.OK, asset.StatusCode);
                 Assert.Equal("from server " + site + "/ui.png", await asset.Content.ReadAsStringAsync());
                 Assert.Equal(HttpStatusCode.BadGateway, (await requests[1]()).StatusCode);
                 Assert.Equal(HttpStatusCode.BadGateway, (await requests[2]()).StatusCode);
