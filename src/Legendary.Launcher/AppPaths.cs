@@ -10,7 +10,7 @@ namespace LegendOnlineClient
 
         private static string CreateUserDataDir()
         {
-            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LegendOnlineClient");
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "LegendOnlineClient");
             Directory.CreateDirectory(dir);
             return dir;
         }
