@@ -17,7 +17,7 @@ namespace LegendOnlineClient
     // CachingProxyCertificate) e os assets estáticos ficam em disco; todo o resto passa direto.
     internal sealed class CachingProxy
     {
-        internal static readonly string[] InterceptedDomains = { "creaction-network.com", "oasgames.com" };
+        private static readonly string[] InterceptedDomains = { "creaction-network.com", "oasgames.com" };
 
         // Same entries as CefMainForm.CacheableAssetExtensions.
         private static readonly string[] CacheableAssetExtensions =
@@ -62,7 +62,7 @@ namespace LegendOnlineClient
             listener?.Stop();
         }
 
-        private static bool IsIntercepted(string host) =>
+        internal static bool IsIntercepted(string host) =>
             InterceptedDomains.Any(d => host.Equals(d, StringComparison.OrdinalIgnoreCase)
                 || host.EndsWith("." + d, StringComparison.OrdinalIgnoreCase));
 

@@ -72,7 +72,7 @@ namespace LegendOnlineClient
                 ServerId = serverId,
                 GameHost = gameHost,
                 Cookies = Cef.GetGlobalCookieManager().VisitAllCookiesAsync().GetAwaiter().GetResult()
-                    .Where(c => IsGameDomain((c.Domain ?? string.Empty).TrimStart('.')))
+                    .Where(c => CachingProxy.IsIntercepted((c.Domain ?? string.Empty).TrimStart('.')))
                     .Select(c => new SocialSessionCookie
                     {
                         Name = c.Name,
@@ -89,9 +89,5 @@ namespace LegendOnlineClient
             SelfProcess.Start("--open-social-session \"" + file + "\"");
             Close();
         }
-
-        private static bool IsGameDomain(string domain) =>
-            CachingProxy.InterceptedDomains.Any(d => domain.Equals(d, StringComparison.OrdinalIgnoreCase) ||
-                domain.EndsWith("." + d, StringComparison.OrdinalIgnoreCase));
     }
 }
