@@ -41,7 +41,7 @@ namespace LegendOnlineClient
 
         // Default handler: upstream requests use the machine's default proxy setting and normal TLS validation.
         private readonly HttpClient httpClient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
-        private TcpListener listener;
+        private volatile TcpListener listener;
         private volatile bool stopping;
 
         public int Port { get; private set; }
@@ -69,7 +69,7 @@ namespace LegendOnlineClient
         private void AcceptLoop(object state)
         {
             var server = (TcpListener)state;
-            while (!stopping)
+            while (!stopping && server == listener)
             {
                 try
                 {
@@ -78,7 +78,7 @@ namespace LegendOnlineClient
                 }
                 catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
                 {
-                    // Stop() ends the loop; otherwise only this accept failed.
+                    // Stop(), or a Start() since, ends the loop; otherwise only this accept failed.
                 }
             }
         }

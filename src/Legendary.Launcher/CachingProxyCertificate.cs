@@ -213,8 +213,10 @@ namespace LegendOnlineClient
                     DateTimeOffset.UtcNow.AddDays(-1),
                     DateTimeOffset.UtcNow.AddYears(2),
                     serialNumber))
+                using (var withKey = signed.CopyWithPrivateKey(rsa))
                 {
-                    return signed.CopyWithPrivateKey(rsa);
+                    // Re-imported from PFX like the root: the TLS stack on Windows refuses the ephemeral key.
+                    return new X509Certificate2(withKey.Export(X509ContentType.Pfx));
                 }
             }
         }

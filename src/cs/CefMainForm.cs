@@ -623,6 +623,7 @@ namespace LegendOnlineClient
 
             FormClosing += (s, e) =>
             {
+                if (duplicateSessionDetected || e.CloseReason == CloseReason.WindowsShutDown) return;
                 using (var dlg = new RelogOrCloseDialog())
                 {
                     dlg.ShowDialog(this);
