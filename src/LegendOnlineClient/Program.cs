@@ -227,12 +227,12 @@ namespace LegendOnlineClient
                 CachingProxyCertificate.TryInstallRootCertificateSilently();
             }
 
-            string cefRootDir = AppDomain.CurrentDomain.BaseDirectory;
-            string flashPath = Path.Combine(cefRootDir, "Plugins", "pepflashplayer32.dll");
+            string appBaseDir = AppDomain.CurrentDomain.BaseDirectory;
+            string flashPath = Path.Combine(appBaseDir, "Plugins", "pepflashplayer32.dll");
 
             var settings = new CefSettings
             {
-                BrowserSubprocessPath = Path.Combine(cefRootDir, "CefSharp.BrowserSubprocess.exe"),
+                BrowserSubprocessPath = Path.Combine(appBaseDir, "CefSharp.BrowserSubprocess.exe"),
                 CachePath = cefCachePath,
                 UserDataPath = cefUserDataPath,
                 LogSeverity = LogSeverity.Disable,
