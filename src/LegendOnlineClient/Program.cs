@@ -314,7 +314,7 @@ namespace LegendOnlineClient
 
             AppSettings settings = AppSettings.Load();
             Application.Run(new CefMainForm(
-                new ValueTuple<string, string>(profile.Username, password),
+                (profile.Username, password),
                 profile.Name,
                 profile.ServerId,
                 null)
@@ -418,7 +418,7 @@ namespace LegendOnlineClient
                 }
             }
 
-            Application.Run(new CefMainForm(default(ValueTuple<string, string>?), handoff.AccountName, handoff.ServerId, handoff.GameHost)
+            Application.Run(new CefMainForm(null, handoff.AccountName, handoff.ServerId, handoff.GameHost)
             {
                 Quality = AppSettings.Load().Quality,
                 WMode = AppSettings.Load().WMode
