@@ -460,7 +460,7 @@ namespace LegendOnlineClient
             if (m.Msg == WM_SYSCOMMAND && (m.WParam.ToInt32() & 0xFFF0) == IdmDimensionHelper)
             {
                 try { Process.Start(DimensionHelperPath); }
-                catch (System.ComponentModel.Win32Exception) { }
+                catch (Win32Exception) { }
                 return;
             }
             base.WndProc(ref m);
