@@ -52,10 +52,9 @@ namespace LegendOnlineClient
 
         private static bool HasNameConstraints(X509Certificate2 certificate)
         {
-            var enumerator = certificate.Extensions.GetEnumerator();
-            while (enumerator.MoveNext())
+            foreach (X509Extension extension in certificate.Extensions)
             {
-                if (enumerator.Current.Oid?.Value == "2.5.29.30")
+                if (extension.Oid?.Value == "2.5.29.30")
                     return true;
             }
             return false;
@@ -170,8 +169,7 @@ namespace LegendOnlineClient
         // Removes a cached leaf so the next request for the host creates a fresh one.
         public static void DiscardLeafCertificate(string host)
         {
-            Lazy<X509Certificate2> removed;
-            LeafCertificates.TryRemove(host, out removed);
+            LeafCertificates.TryRemove(host, out _);
         }
 
         private static X509Certificate2 CreateLeafCertificate(string host)
