@@ -751,8 +751,7 @@ namespace LegendOnlineClient
             var cefBrowser = tab?.Browser?.GetBrowser();
             if (cefBrowser == null) return;
 
-            long[] frameIds = cefBrowser.GetFrameIdentifiers();
-            foreach (var id in frameIds)
+            foreach (var id in cefBrowser.GetFrameIdentifiers())
             {
                 IFrame frame = cefBrowser.GetFrame(id);
                 if (frame == null || !frame.IsValid) continue;
