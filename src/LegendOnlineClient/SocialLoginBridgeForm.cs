@@ -23,10 +23,10 @@ namespace LegendOnlineClient
         {
             this.gameHost = gameHost;
             this.serverId = serverId;
-            Text = "Entrar com " + provider + " - Launcher Legend Online Versão Premium by:Galnevel";
+            Text = "Entrar com " + provider + " - " + LoginConfigForm.Caption;
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(1000, 700);
-            BackColor = Color.FromArgb(18, 18, 18);
+            BackColor = LoginConfigForm.Background;
 
             var browser = new ChromiumWebBrowser("https://" + gameHost + "/") { Dock = DockStyle.Fill };
             browser.FrameLoadEnd += Browser_FrameLoadEnd;
