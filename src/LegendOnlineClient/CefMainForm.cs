@@ -209,7 +209,7 @@ namespace LegendOnlineClient
                 MaximizeBox = false;
                 MinimizeBox = false;
                 ClientSize = new Size(380, 170);
-                BackColor = Color.FromArgb(18, 18, 18);
+                BackColor = LoginConfigForm.Background;
 
                 var label = new Label
                 {
@@ -230,7 +230,7 @@ namespace LegendOnlineClient
                     Width = 105,
                     Height = 36,
                     FlatStyle = FlatStyle.Flat,
-                    BackColor = Color.FromArgb(70, 130, 240),
+                    BackColor = LoginConfigForm.Primary,
                     ForeColor = Color.White
                 };
                 relogButton.FlatAppearance.BorderSize = 0;
@@ -245,7 +245,7 @@ namespace LegendOnlineClient
                     Width = 105,
                     Height = 36,
                     FlatStyle = FlatStyle.Flat,
-                    BackColor = Color.FromArgb(178, 34, 34),
+                    BackColor = LoginConfigForm.Danger,
                     ForeColor = Color.White
                 };
                 closeButton.FlatAppearance.BorderSize = 0;
@@ -260,7 +260,7 @@ namespace LegendOnlineClient
                     Width = 105,
                     Height = 36,
                     FlatStyle = FlatStyle.Flat,
-                    BackColor = Color.FromArgb(50, 50, 50),
+                    BackColor = LoginConfigForm.Neutral,
                     ForeColor = Color.White
                 };
                 cancelButton.FlatAppearance.BorderSize = 0;
