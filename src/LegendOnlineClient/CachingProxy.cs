@@ -35,7 +35,7 @@ namespace LegendOnlineClient
         };
 
         private const string ConnectionEstablished = "HTTP/1.1 200 Connection Established\r\n\r\n";
-        private const string BadGateway = "HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\n\r\n";
+        private const string BadGateway = "HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\nConnection: close\r\n\r\n";
         private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
         private static readonly string CacheDir = Path.Combine(AppPaths.UserDataDir, "proxy-cache");
 
